@@ -8,6 +8,7 @@ namespace Brecham.Obex
     {
         Stream m_peer;
         int m_bufferSize;
+        // the OBEX minimum, till Connect gives the server's
         internal int m_maxPacket = 255;
         byte[] m_connId;
         object m_lock = new object();
