@@ -38,8 +38,7 @@ namespace GetFolderListings
 
         public string[] GetGivenPaths()
         {
-            String[] s = (String[])m_paths.ToArray(typeof(String));
-            return s;
+            return (String[])m_paths.ToArray(typeof(String));
         }
     }
 }

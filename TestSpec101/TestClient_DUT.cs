@@ -191,8 +191,7 @@ namespace TestSpec101
             // we'll do the put in a separate worker thread as the
             // actual exchange might abort before we have time to
             // Abort. We need to protect the Abort call.
-            Brecham.Obex.ObexClientSession tmpConn = this.m_sess;
-            MyAsyncRunner runner = new ClientAbort1Or2_PutFrom__Runner(src, tmpConn);
+            MyAsyncRunner runner = new ClientAbort1Or2_PutFrom__Runner(src, this.m_sess);
             EventHandler caller = new EventHandler(runner.Run);
             IAsyncResult callerResult = caller.BeginInvoke(this, null, null, null);
 

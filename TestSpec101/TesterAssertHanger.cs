@@ -88,8 +88,7 @@ namespace TestSpec101
             }
             m_invokeOutstanding = null;
 
-            int read = this.m_peerStrm.EndRead(ar);
-            return read;
+            return this.m_peerStrm.EndRead(ar);
         }
 
         public Byte[] ReadAPdu(out int length)
